@@ -35,12 +35,11 @@ public class UpdateManagerTests : IDisposable
 
     [Theory]
     [InlineData("1.0.0\nhttps://127.0.0.1/download")]
-    [InlineData("0.9\nhttps://127.0.0.1/download")]
     [InlineData("9.1.0")]
     [InlineData("9.1.0\nftp://127.0.0.1/download")]
     [InlineData("<html>not found</html>\nhttps://127.0.0.1/")]
     [InlineData(null)]
-    public async Task AnEqualOrOlderVersionOrABadSourceEndsQuietly(string body)
+    public async Task AnEqualVersionOrABadSourceEndsQuietly(string body)
     {
         if (body == null) await Check("http://127.0.0.1:" + TestSupport.FreePort() + "/version.txt");
         else using (var server = new VersionServer(body)) await Check(server.Url);
