@@ -197,7 +197,8 @@ namespace TacticalDisplay
                 }
             };
 
-            if (_saverMode) Cursor.Hide();
+            // Hidden once, not once per screen, so the one Cursor.Show() of log-in mode brings it back.
+            if (_saverMode && screen.Primary) Cursor.Hide();
             form.Show();
             return form;
         }
