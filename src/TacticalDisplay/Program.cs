@@ -142,26 +142,26 @@ namespace TacticalDisplay
                     wv.CoreWebView2.SetVirtualHostNameToFolderMapping("tactical.local", ownFolder, CoreWebView2HostResourceAccessKind.Allow);
                     // log-in mode detection: watch the document title and the source URL and switch
                     // the screensaver into an interactive state
-                    wv.CoreWebView2.DocumentTitleChanged += (s2, e2) => UpdateAuthMode(wv);
-                    wv.CoreWebView2.SourceChanged += (s2, e2) => UpdateAuthMode(wv);
-                    wv.CoreWebView2.NewWindowRequested += (s2, e2) =>
+                    wv.CoreWebView2.DocumentTitleChanged += (s, e) => UpdateAuthMode(wv);
+                    wv.CoreWebView2.SourceChanged += (s, e) => UpdateAuthMode(wv);
+                    wv.CoreWebView2.NewWindowRequested += (s, e) =>
                     {
                         // Marking the request handled stops WebView2 from opening its own window;
                         // only http and https targets go to the default browser, and anything else
                         // is dropped.
-                        e2.Handled = true;
+                        e.Handled = true;
                         try
                         {
                             Uri target;
-                            if (Uri.TryCreate(e2.Uri, UriKind.Absolute, out target)
+                            if (Uri.TryCreate(e.Uri, UriKind.Absolute, out target)
                                 && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
                                 Process.Start(target.AbsoluteUri);
                         }
                         catch { }
                     };
-                    wv.CoreWebView2.PermissionRequested += (s3, e3) =>
+                    wv.CoreWebView2.PermissionRequested += (s, e) =>
                     {
-                        if (e3.PermissionKind == CoreWebView2PermissionKind.Geolocation) e3.State = CoreWebView2PermissionState.Allow;
+                        if (e.PermissionKind == CoreWebView2PermissionKind.Geolocation) e.State = CoreWebView2PermissionState.Allow;
                     };
 
                     Action inject = null;
